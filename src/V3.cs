@@ -19,11 +19,13 @@ namespace OceanSaver
         // unit vector; a zero vector stays zero
         public V3 Norm { get { float l = Len; return l > 0 ? this * (1 / l) : this; } }
 
+        // cross product
         public static V3 Cross(V3 a, V3 b)
         {
             return new V3(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
         }
 
+        // a at t = 0, b at t = 1
         public static V3 Lerp(V3 a, V3 b, float t) { return a + (b - a) * t; }
     }
 }

@@ -6,6 +6,7 @@ using System.Globalization;
 
 namespace OceanSaver
 {
+    // the renderer's stand-in: one console line a second
     internal class Renderer
     {
         public float Aspect;
@@ -13,6 +14,7 @@ namespace OceanSaver
 
         public Renderer(int width, int height) { Aspect = (float)width / height; }
 
+        // what one frame hands the renderer
         public void Draw(Choreo ch, double t, Pose[] poses, int n, float[] palette, float swoop)
         {
             int sec = (int)Math.Floor(t);

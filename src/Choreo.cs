@@ -419,7 +419,7 @@ namespace OceanSaver
             // at zero rather than jumping ahead.
             float lt2 = r2 == 2 ? Math.Max(0, local - (sceneLen - TRANS)) : 0;
             int n1 = Scene(scene, false, tR, lt);
-            swoop = scene == 2 ? SwoopAmount(lt) * (1 - blend) : 0;
+            swoop = scene == 2 ? SwoopAmount(lt) * (1 - blend) : r2 == 2 ? SwoopAmount(lt2) * blend : 0;
             // With no fade only a[] is filled, and Finish animates it in place.
             if (blend <= 0) { Finish(n1, tR); outp = a; return n1; }
             int n2 = Scene(r2, true, tR, lt2);

@@ -84,6 +84,10 @@ namespace OceanSaver
             Assert.Equal(144, ch.Evaluate(55.51, out p, out sw));
             Assert.True(p[140].S < 1e-3f);
             Assert.True(ch.Evaluate(59.9999, out p, out sw) == 144 && p[140].S > 0.05f);
+            // the squid's swoop, already under way in the fade, carries on across the switch
+            float late = sw;
+            ch.Evaluate(60.0001, out p, out sw);
+            Assert.True(late > 0.7f && Math.Abs(sw - late) < 0.01f);
             // into the nursery: bodies past its 127 shrink to nothing
             Assert.Equal(130, ch.Evaluate(29.9999, out p, out sw));
             Assert.True(p[128].S < 1e-3f);

@@ -218,8 +218,8 @@ namespace OceanSaver
         {
             float asp = Aspect;
             // At least 8 bodies per ring; ring count is fixed at 9, plus body 0 in the middle.
-            int perCore = Math.Max(8, (int)Math.Round(14 / dens));
-            int N = 1 + 9 * perCore;
+            int perRing = Math.Max(8, (int)Math.Round(14 / dens));
+            int N = 1 + 9 * perRing;
             Ensure(N);
             Pose[] outp = toB ? b : a;
             float beat = Beat(t);
@@ -232,11 +232,11 @@ namespace OceanSaver
                 float fy = -1.1f + 2.2f * k / 8;
                 float R = (0.75f + 0.45f * (float)Math.Abs(fy) + 0.25f * Sin(t * 0.30 + k)) * Math.Min(1.25f, asp / 1.4f) * (1 + 0.05f * beat);
                 float w = 0.22f * (1.3f - 0.4f * (float)Math.Abs(fy)) * (k % 2 == 0 ? 1 : 0.85f);
-                for (int o = 0; o < perCore; o++)
+                for (int o = 0; o < perRing; o++)
                 {
-                    int q = 1 + k * perCore + o;
+                    int q = 1 + k * perRing + o;
                     int kd = Kind[q];
-                    float th = (float)o / perCore * 6.28318530718f + w * t + k * 0.7f;
+                    float th = (float)o / perRing * 6.28318530718f + w * t + k * 0.7f;
                     V3 pos = new V3(R * Cos(th), fy + 0.080f * Sin(th * 2 + t * 0.5), 0.75f * R * Sin(th) - 0.30f);
                     V3 d = new V3(-Sin(th), 0, 0.75f * Cos(th));
                     outp[q].P = pos;

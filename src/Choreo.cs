@@ -314,7 +314,7 @@ namespace OceanSaver
             Pose[] o = toB ? b : a;
             // Bodies are dealt round-robin into three strands, each with about a third of the loop
             // positions.
-            int rings = (N + 2) / 3;
+            int perStrand = (N + 2) / 3;
             float lt2 = Mod(lt, CYC), m = Morph(lt2);
             float R = (float)Math.Sqrt(asp * asp + half * half);
             for (int i = 0; i < N; i++)
@@ -342,15 +342,15 @@ namespace OceanSaver
                 // Tint is even base × 2 plus a fraction 0.85; TintScale keeps the base and scales
                 // only the 0.85, e.g. bell 2·1+0.85 = 2.85 fades to 2.
                 o[i].Tint = 2 * (jc == 2 ? 2f : jc == 1 ? 1f : facing ? 4f : 3f) + 0.85f;
-                int ring = i % 3;                       // three strands along the loop
-                float th = (float)((i / 3) / (float)rings * 2f * Math.PI + t * 0.16f);
+                int strand = i % 3;                     // three strands along the loop
+                float th = (float)((i / 3) / (float)perStrand * 2f * Math.PI + t * 0.16f);
                 V3 q = Loop(th, m, t), tg = Loop(th + 0.01f, m, t) - q;
                 V3 dr = tg.Norm;
                 V3 side = V3.Cross(dr, new V3(0, 0, 1)).Norm;
                 V3 up = V3.Cross(dr, side);
-                if (ring < 2)                           // two bright tentacles wiggle
+                if (strand < 2)                         // two bright tentacles wiggle
                 {
-                    float ph = th * 6 + t * 0.8f + ring * 3.14159f;
+                    float ph = th * 6 + t * 0.8f + strand * 3.14159f;
                     q = q + (side * Cos(ph) + up * Sin(ph)) * (0.18f - 0.15f * m);
                 }
                 V3 sqPos = new V3(q.X * 1.05f, q.Y, q.Z - 0.15f);
@@ -370,13 +370,13 @@ namespace OceanSaver
                 if (lt2 < 2.5f) e = 0;
                 else if (lt2 < 13.5f) e = Smooth((lt2 - 2.5f - 1.4f * rho) / 1.6f);
                 else e = 1 - Smooth((lt2 - 13.5f - 1.3f * Hash(i, 13)) / 1.7f);
-                bool tent = ring < 2;
+                bool tent = strand < 2;
                 // The sine lifts bodies toward the camera mid-flight, so they don't pass through
                 // the grid.
                 o[i].P = V3.Lerp(o[i].P, sqPos, e) + new V3(0, 0, 0.6f * Sin(Math.PI * e));
                 o[i].R = Q.Slerp(o[i].R, sq, e);
                 o[i].S = (o[i].S + ((tent ? 0.12f : 0.105f) * (1 - 0.28f * m) / dens - o[i].S) * e);
-                o[i].Glow = (o[i].Glow + ((0.35f + 0.65f * (float)Math.Pow(0.5 + 0.5 * Math.Sin(th * 4 - t * 1.6 + ring), 4)) - o[i].Glow) * e);
+                o[i].Glow = (o[i].Glow + ((0.35f + 0.65f * (float)Math.Pow(0.5 + 0.5 * Math.Sin(th * 4 - t * 1.6 + strand), 4)) - o[i].Glow) * e);
                 o[i].Calm = 0.5f;
                 o[i].Tint = TintScale(o[i].Tint, 1 - e);
             }

@@ -194,7 +194,7 @@ namespace OceanSaver
                     V3 pos = new V3(x, y + bob, cy + 0.1f * Sin(t * 0.3 + q));
                     // Delaying the beat by distance from a wandering wake point makes the pulse
                     // travel outward as a ripple.
-                    float beat = Beat(t - ((pos - wake).Len) * 0.6f);
+                    float beat = Beat(t - (pos - wake).Len * 0.6f);
                     pos = pos + new V3(0, 0, 0.06f * beat + 0.05f * breath);  // depth tide
                     Q rot;
                     if (Facing(kd))                     // respect the kind's facing
@@ -230,17 +230,17 @@ namespace OceanSaver
             {
                 // Rings are spread evenly from y = -1.1 to 1.1.
                 float fy = -1.1f + 2.2f * k / 8;
-                float R = (0.75f + 0.45f * (float)Math.Abs(fy) + 0.25f * Sin(t * 0.30 + k)) * Math.Min(1.25f, asp / 1.4f) * (1 + 0.05f * beat);
-                float w = 0.22f * (1.3f - 0.4f * (float)Math.Abs(fy)) * (k % 2 == 0 ? 1 : 0.85f);
+                float R = (0.75f + 0.45f * Math.Abs(fy) + 0.25f * Sin(t * 0.30 + k)) * Math.Min(1.25f, asp / 1.4f) * (1 + 0.05f * beat);
+                float w = 0.22f * (1.3f - 0.4f * Math.Abs(fy)) * (k % 2 == 0 ? 1 : 0.85f);
                 for (int o = 0; o < perRing; o++)
                 {
                     int q = 1 + k * perRing + o;
                     int kd = Kind[q];
-                    float th = (float)o / perRing * 6.28318530718f + w * t + k * 0.7f;
+                    float th = (float)o / perRing * 2 * (float)Math.PI + w * t + k * 0.7f;
                     V3 pos = new V3(R * Cos(th), fy + 0.080f * Sin(th * 2 + t * 0.5), 0.75f * R * Sin(th) - 0.30f);
                     V3 d = new V3(-Sin(th), 0, 0.75f * Cos(th));
                     outp[q].P = pos;
-                    float beat2 = Beat(t - 0.25f * (float)Math.Abs(fy));
+                    float beat2 = Beat(t - 0.25f * Math.Abs(fy));
                     // Yaw follows the tangent d of the elliptical orbit, so facing kinds head
                     // along their path.
                     if (Facing(kd)) outp[q].R = Q.Axis(new V3(0, 1, 0), (float)Math.Atan2(-d.Z, d.X)) * Q.Axis(new V3(1, 0, 0), -0.25f);
@@ -272,7 +272,7 @@ namespace OceanSaver
                                      + 0.10f * Sin(3 * th - t * 0.8), 0.42f * Sin(2 * th)
                                      + 0.15f * Cos(3 * th + t * 0.5));
             // Curve parameter runs 0..1 around the outline, so th in radians is divided by 2π.
-            V3 mn = mantaShape.At(th / 6.28318530718f);
+            V3 mn = mantaShape.At(th / (2 * (float)Math.PI));
             V3 ma = new V3(mn.X, mn.Y, 0.12f * Sin(3 * th));
             V3 m = V3.Lerp(sq, ma, morph);
             return Rot(Q.Axis(new V3(0.30f, 1, 0.10f), 0.30f * Sin(t * 0.17) * (1 - 0.7f * morph))
@@ -375,8 +375,8 @@ namespace OceanSaver
                 // the grid.
                 o[i].P = V3.Lerp(o[i].P, sqPos, e) + new V3(0, 0, 0.6f * Sin(Math.PI * e));
                 o[i].R = Q.Slerp(o[i].R, sq, e);
-                o[i].S = (o[i].S + ((tent ? 0.12f : 0.105f) * (1 - 0.28f * m) / dens - o[i].S) * e);
-                o[i].Glow = (o[i].Glow + ((0.35f + 0.65f * (float)Math.Pow(0.5 + 0.5 * Math.Sin(th * 4 - t * 1.6 + strand), 4)) - o[i].Glow) * e);
+                o[i].S = o[i].S + ((tent ? 0.12f : 0.105f) * (1 - 0.28f * m) / dens - o[i].S) * e;
+                o[i].Glow = o[i].Glow + ((0.35f + 0.65f * (float)Math.Pow(0.5 + 0.5 * Math.Sin(th * 4 - t * 1.6 + strand), 4)) - o[i].Glow) * e;
                 o[i].Calm = 0.5f;
                 o[i].Tint = TintScale(o[i].Tint, 1 - e);
             }

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace OceanSaver
 {
-    // the jobs, through Choreo as the start joins it
+    // the timeline, the three scenes and the cross-fades, through Choreo as the start drives it
     public class ChoreoTests
     {
         static Choreo Make() { return new Choreo(16f / 9f, new Settings()); }
